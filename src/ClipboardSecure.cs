@@ -44,6 +44,7 @@ namespace Hotmail.dalnotor_.Crypto
 			}
 		}
 
+		[STAThread]
 		public static void Main(string[] args)
 		{
 			_clipArgs = new ClipboardSecureArguments( args );

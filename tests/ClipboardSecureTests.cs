@@ -1,0 +1,69 @@
+using System;
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using Hotmail.dalnotor_.Crypto;
+using Xunit;
+
+namespace Hotmail.dalnotor_.Crypto.Tests
+{
+	#region ClipboardSecure tests - one class, so the shared clipboard is never used in parallel
+	public class ClipboardSecureTests
+	{
+		// Runs a program to its end and returns what it printed.
+		private static string run( string fileName, string arguments, string input = null )
+		{
+			ProcessStartInfo _info = new ProcessStartInfo( fileName, arguments );
+			_info.UseShellExecute = false;
+			_info.RedirectStandardInput = input != null;
+			_info.RedirectStandardOutput = input == null;
+			using (Process _process = Process.Start( _info ))
+			{
+				if (input != null)
+				{
+					_process.StandardInput.Write( input );
+					_process.StandardInput.Close();
+				}
+				string _output = input == null ? _process.StandardOutput.ReadToEnd() : string.Empty;
+				_process.WaitForExit();
+				Assert.Equal( 0, _process.ExitCode );
+				return _output;
+			}
+		}
+
+		private static string program( string arguments )
+			{ return run( "mono", "\"" + typeof( ClipboardSecure ).Assembly.Location + "\" " + arguments ); }
+
+		[Fact]
+		public void EnciphersTheClipboardToHexAndDeciphersItBack()
+		{
+			run( "xclip", "-selection clipboard -i", "Secret text 42" );
+			string _printed = program( "-en -cons" );
+			string _iv = Regex.Match( _printed, "IV=([0-9a-f]{32})" ).Groups[ 1 ].Value;
+			string _key = Regex.Match( _printed, "Key=([0-9a-f]{64})" ).Groups[ 1 ].Value;
+			Assert.Matches( "^([0-9a-f]{32})+$", run( "xclip", "-selection clipboard -o" ) );
+
+			program( "-de -cons -iv=" + _iv + " /key=" + _key );
+			Assert.Equal( "Secret text 42", run( "xclip", "-selection clipboard -o" ) );
+		}
+
+		[Fact]
+		public void RefusesWrongArguments()
+		{
+			Assert.Throws<ArgumentException>( () => new ClipboardSecureArguments( new string[ 0 ] ) );
+			Assert.Throws<ArgumentException>( () => new ClipboardSecureArguments( new[] { "-en", "-x" } ) );
+			Assert.Throws<ArgumentException>( () => new ClipboardSecureArguments( new[] { "-en", "/de" } ) );
+			Assert.Throws<ArgumentException>( () => new ClipboardSecureArguments( new[] { "-de", "-en" } ) );
+		}
+
+		[Fact]
+		public void ReadsIvAndKeyAsHex()
+		{
+			ClipboardSecureArguments _args = new ClipboardSecureArguments( new[] { "/DE", "-iv=0aff", "-key:10" } );
+			Assert.True( _args[ "-de" ] );
+			Assert.Equal( new byte[] { 0x0a, 0xff }, _args.IV );
+			Assert.Equal( new byte[] { 0x10 }, _args.Key );
+			Assert.Throws<FormatException>( () => new ClipboardSecureArguments( new[] { "-en", "-iv=zz" } ) );
+		}
+	}
+	#endregion
+}
