@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.Text.RegularExpressions;
 using Hotmail.dalnotor_.Crypto;
 using Xunit;
@@ -63,6 +64,20 @@ namespace Hotmail.dalnotor_.Crypto.Tests
 			Assert.Equal( new byte[] { 0x0a, 0xff }, _args.IV );
 			Assert.Equal( new byte[] { 0x10 }, _args.Key );
 			Assert.Throws<FormatException>( () => new ClipboardSecureArguments( new[] { "-en", "-iv=zz" } ) );
+		}
+
+		[Fact]
+		public void NoticeShowsIvAndKeyAndPaintsItsPicture()
+		{
+			using (ClipboardSecureNotice _notice = new ClipboardSecureNotice( "00ff", "11ee" ))
+			using (Bitmap _shot = new Bitmap( 280, 100 ))
+			{
+				_notice.Show();
+				Assert.Equal( "IV:00ff", _notice.Text );
+				Assert.Equal( "00ff", _notice.Controls[ 0 ].Text );
+				Assert.Equal( "11ee", _notice.Controls[ 1 ].Text );
+				_notice.DrawToBitmap( _shot, new Rectangle( 0, 0, 280, 100 ) );
+			}
 		}
 	}
 	#endregion
