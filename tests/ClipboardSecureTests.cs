@@ -1,8 +1,8 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.Text.RegularExpressions;
-using Hotmail.dalnotor_.Crypto;
 using Xunit;
 
 namespace Hotmail.dalnotor_.Crypto.Tests
@@ -48,12 +48,29 @@ namespace Hotmail.dalnotor_.Crypto.Tests
 		}
 
 		[Fact]
+		public void EnciphersAndDeciphersWithTheConfiguredIvAndKey()
+		{
+			KeyValueConfigurationCollection _settings = ConfigurationManager.OpenExeConfiguration(
+				typeof( ClipboardSecure ).Assembly.Location ).AppSettings.Settings;
+			run( "xclip", "-selection clipboard -i", "Configured text 7" );
+			string _printed = program( "-en -conf -cons" );
+			Assert.Contains( "IV=" + _settings[ "IV" ].Value, _printed );
+			Assert.Contains( "Key=" + _settings[ "Key" ].Value, _printed );
+			Assert.Matches( "^([0-9a-f]{32})+$", run( "xclip", "-selection clipboard -o" ) );
+
+			program( "/de /conf /cons" );
+			Assert.Equal( "Configured text 7", run( "xclip", "-selection clipboard -o" ) );
+		}
+
+		[Fact]
 		public void RefusesWrongArguments()
 		{
 			Assert.Throws<ArgumentException>( () => new ClipboardSecureArguments( new string[ 0 ] ) );
 			Assert.Throws<ArgumentException>( () => new ClipboardSecureArguments( new[] { "-en", "-x" } ) );
 			Assert.Throws<ArgumentException>( () => new ClipboardSecureArguments( new[] { "-en", "/de" } ) );
 			Assert.Throws<ArgumentException>( () => new ClipboardSecureArguments( new[] { "-de", "-en" } ) );
+			Assert.Equal( "Invalid option sequence of -conf -iv", Assert.Throws<ArgumentException>(
+				() => new ClipboardSecureArguments( new[] { "-en", "-iv=00", "-conf" } ) ).Message );
 		}
 
 		[Fact]
