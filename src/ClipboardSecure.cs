@@ -150,7 +150,7 @@ namespace Hotmail.dalnotor_.Crypto
 		/// what was kept so far, and reads up to count bytes into the next slice. For example, with
 		/// count 16 the second pass allocates 32 bytes and reads into offsets 16 to 31. The loop
 		/// stops at the first read that returns 0. A buffer is only kept when its read returned
-		/// more than 0 bytes.
+		/// more than 0 bytes, and it is cut after the last byte read.
 		/// </summary>
 		private static byte[] readToEnd( bool accessorRead, int count )
 		{
@@ -174,7 +174,10 @@ namespace Hotmail.dalnotor_.Crypto
 					_cnt = _clipStream.Read( _tmpByte, _buffCount * (_loop - 1), _buffCount );
 
 				if (_cnt > 0)
+				{
 					_rtnByte = _tmpByte;
+					Array.Resize( ref _rtnByte, _buffCount * (_loop - 1) + _cnt );
+				}
 			}
 			while (_cnt > 0);
 

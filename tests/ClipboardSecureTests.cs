@@ -3,6 +3,7 @@ using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.Text.RegularExpressions;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Hotmail.dalnotor_.Crypto.Tests
@@ -43,8 +44,9 @@ namespace Hotmail.dalnotor_.Crypto.Tests
 			string _key = Regex.Match( _printed, "Key=([0-9a-f]{64})" ).Groups[ 1 ].Value;
 			Assert.Matches( "^([0-9a-f]{32})+$", run( "xclip", "-selection clipboard -o" ) );
 
-			program( "-de -cons -iv=" + _iv + " /key=" + _key );
-			Assert.Equal( "Secret text 42", run( "xclip", "-selection clipboard -o" ) );
+			// In process, so that the clipboard text is read whole, NUL characters included.
+			ClipboardSecure.Main( new[] { "-de", "-cons", "-iv=" + _iv, "/key=" + _key } );
+			Assert.Equal( "Secret text 42", Clipboard.GetText() );
 		}
 
 		[Fact]
