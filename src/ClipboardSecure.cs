@@ -157,8 +157,8 @@ namespace Hotmail.dalnotor_.Crypto
 			int _cnt = 0;
 			int _loop = 0;
 			int _buffCount = count;
-			// This array is returned as is when the very first read yields nothing.
-			byte[] _rtnByte = new byte[]{ 4, 4, 4, 4 };
+			// This empty array is returned as is when the very first read yields nothing.
+			byte[] _rtnByte = new byte[ 0 ];
 
 			do
 			{
