@@ -156,27 +156,25 @@ namespace Hotmail.dalnotor_.Crypto
 		{
 			int _cnt = 0;
 			int _loop = 0;
-			int _buffCount = count;
 			// This empty array is returned as is when the very first read yields nothing.
 			byte[] _rtnByte = new byte[ 0 ];
 
 			do
 			{
 				_loop++;
-				byte[] _tmpByte = (byte[])Array.CreateInstance
-					( System.Type.GetType( "System.Byte" ), _buffCount * _loop );
+				byte[] _tmpByte = new byte[ count * _loop ];
 				if (_loop > 1)
 					_rtnByte.CopyTo( _tmpByte, 0 );
 
 				if (accessorRead)
-					_cnt = _clipCryptoReader.Read( _tmpByte, _buffCount * (_loop - 1), _buffCount );
+					_cnt = _clipCryptoReader.Read( _tmpByte, count * (_loop - 1), count );
 				else
-					_cnt = _clipStream.Read( _tmpByte, _buffCount * (_loop - 1), _buffCount );
+					_cnt = _clipStream.Read( _tmpByte, count * (_loop - 1), count );
 
 				if (_cnt > 0)
 				{
 					_rtnByte = _tmpByte;
-					Array.Resize( ref _rtnByte, _buffCount * (_loop - 1) + _cnt );
+					Array.Resize( ref _rtnByte, count * (_loop - 1) + _cnt );
 				}
 			}
 			while (_cnt > 0);
@@ -431,7 +429,7 @@ namespace Hotmail.dalnotor_.Crypto
 				{   // convert from Widw Charactor string
 					// Low byte first, then high byte, so 'A' (0x0041) becomes 41 00.
 					_rtn[ _loop * 2 + 0 ] = System.Convert.ToByte( textVector[ _loop ] & 0xFF );
-					_rtn[ _loop * 2 + 1 ] = System.Convert.ToByte( (uint)textVector[ _loop ] >> 8 );
+					_rtn[ _loop * 2 + 1 ] = System.Convert.ToByte( textVector[ _loop ] >> 8 );
 					_loop ++;
 				}
 				else	// textStyle == System.Globalization.NumberStyles.HexNumber
@@ -453,7 +451,7 @@ namespace Hotmail.dalnotor_.Crypto
 		{
 			string _rtn = string.Empty;
 			int _loop = 0;
-			char _conv = (char)'_';
+			char _conv = '_';
 			foreach (byte _sigel in binVectors)
 			{
 				// An empty format rebuilds characters from byte pairs, low byte first, which
