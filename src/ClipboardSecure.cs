@@ -405,10 +405,10 @@ namespace Hotmail.dalnotor_.Crypto
 		#region Converter member method
 
 		/// <summary>
-		/// NumberStyles value 0 is NumberStyles.None, which selects the wide-character conversion.
+		/// NumberStyles.None selects the wide-character conversion.
 		/// </summary>
 		public byte[] ConvertFromString( string textVector )
-			{ return ConvertFromString( textVector, 0 ); }
+			{ return ConvertFromString( textVector, System.Globalization.NumberStyles.None ); }
 		public byte[] ConvertFromString( string textVector, System.Globalization.NumberStyles textStyle )
 		{
 			byte[] _rtn;
