@@ -452,7 +452,7 @@ namespace Hotmail.dalnotor_.Crypto
 			string _rtn = string.Empty;
 			int _loop = 0;
 			char _conv = '_';
-			foreach (byte _sigel in binVectors)
+			foreach (byte _binVector in binVectors)
 			{
 				// An empty format rebuilds characters from byte pairs, low byte first, which
 				// reverses the None conversion. A trailing odd byte never forms a character and is
@@ -460,10 +460,10 @@ namespace Hotmail.dalnotor_.Crypto
 				if (binFormat == string.Empty)
 				{   // convert to wide charactor
 					if (_loop % 2 == 0)
-						_conv = System.Convert.ToChar( _sigel );
+						_conv = System.Convert.ToChar( _binVector );
 					else
 					{
-						_conv |= System.Convert.ToChar( _sigel << 8 );
+						_conv |= System.Convert.ToChar( _binVector << 8 );
 						_rtn += _conv;
 					}
 
@@ -473,7 +473,7 @@ namespace Hotmail.dalnotor_.Crypto
 				{   // convert to Hexadecimal string
 					// With "x2", each byte becomes two lowercase hex digits. For example, 10
 					// becomes "0a".
-					_rtn += _sigel.ToString( binFormat );
+					_rtn += _binVector.ToString( binFormat );
 				}
 			}
 
@@ -529,9 +529,9 @@ namespace Hotmail.dalnotor_.Crypto
 
 		protected override void OnLoad( EventArgs e )
 		{
-			System.Resources.ResourceManager _svc
+			System.Resources.ResourceManager _resourceManager
 				 = new System.Resources.ResourceManager( "CryptoEdit", GetType().Assembly );
-			_bmpKey = (Bitmap)_svc.GetObject( "j0386760.jpg" );
+			_bmpKey = (Bitmap)_resourceManager.GetObject( "j0386760.jpg" );
 
 			Text = "IV:" + _noticeIV;
 			BackColor = Color.White;
